@@ -156,6 +156,9 @@ namespace StoreSCP {
                         } else if (args[i].Equals("-v")) {
                             StaticProperties.VERBOSE = true;
                             i++;
+                        } else if (args[i].Equals("-i")) {
+                            StaticProperties.ANONYMOUS = false;
+                            i++;
                         } else if (args[i].Equals("-aet")) {
                             StaticProperties.AET = args[i+1];
                             i += 2;

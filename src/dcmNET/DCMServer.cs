@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 
@@ -172,10 +173,16 @@ namespace dcmNET {
             text = "A-ASSOCIATE-AC from " + StaticProperties.AET + " to " + callingAET;
             byte[] items = Item(0x10, ToBytes("1.2.840.10008.3.1.1.1"));
             foreach (KeyValuePair<int, List<string>> context in contexts) {
-                string transferSyntax = context.Value[1];
+                string[] accepted = StaticProperties.acceptedContexts?.GetValueOrDefault(context.Value[0]);
+                int result = StaticProperties.acceptedContexts != null && accepted == null ? 3 : 0;
+                string transferSyntax = context.Value.Skip(1).FirstOrDefault(syntax => accepted == null || accepted.Contains(syntax));
+                if (transferSyntax == null) {
+                    result = 4;
+                    transferSyntax = context.Value[1];
+                }
                 server.transferSyntaxes[context.Key] = transferSyntax;
-                items = Join(items, Item(0x21, Join(new byte[] { (byte)context.Key, 0, 0, 0 }, Item(0x40, ToBytes(transferSyntax)))));
-                text += "\n  context " + context.Key + " " + context.Value[0] + ": accepted, " + transferSyntax;
+                items = Join(items, Item(0x21, Join(new byte[] { (byte)context.Key, 0, (byte)result, 0 }, Item(0x40, ToBytes(transferSyntax)))));
+                text += "\n  context " + context.Key + " " + context.Value[0] + ": result " + result + ", " + transferSyntax;
             }
             items = Join(items, Item(0x50, Join(Item(0x51, FromInt(StaticProperties.MAXIMUN_LENGTH, 4, true)), Item(0x52, ToBytes(StaticProperties.IMPLEMENTATION_CLASS_UID)))));
             server.WritePDU(2, Join(new byte[] { 0, 1, 0, 0 }, ToBytes(StaticProperties.AET.PadRight(16)), ToBytes(callingAET.PadRight(16)), new byte[32], items));
@@ -202,6 +209,36 @@ namespace dcmNET {
 
         public void ReadRQ() {
             text = "A-ABORT source " + data[2] + ", reason " + data[3];
+        }
+    }
+
+    /// <summary> settings shared by every connection, set from the command line </summary>
+    public class StaticProperties {
+
+        public const string IMPLEMENTATION_VERSION = "1.0";
+        public const string IMPLEMENTATION_CLASS_UID = "2.25.160925410965211394727105608281869727670";
+
+        public static bool VERBOSE = false;
+        public static bool ANONYMOUS = true;
+        public static string AET = "JDCM";
+        public static int MAXIMUN_LENGTH = 16384;
+        public static TextWriter output = Console.Out;
+
+        /// <summary> the lines of the -xf file (null: accept all) and of the -pd file </summary>
+        internal static Dictionary<string, string[]> acceptedContexts, elementNames;
+
+        public static string AssociateConf { set { acceptedContexts = ReadLines(value); } }
+        public static string PrivateDictionary { set { elementNames = ReadLines(value); } }
+
+        /// <summary> each line's first word, ignoring case, with the words after it </summary>
+        private static Dictionary<string, string[]> ReadLines(string path) {
+            Dictionary<string, string[]> lines = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+            foreach (string line in File.ReadAllLines(path)) {
+                string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length != 0)
+                    lines[words[0]] = words[1..];
+            }
+            return lines;
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace dcmNET {
 
@@ -62,10 +64,46 @@ namespace dcmNET {
 
         public C_Store(DCMServer server, byte[] command) : base(server, command, "C-STORE") { }
 
-        /// <summary> reads the command, then the data set </summary>
+        private bool implicitVR, bigEndian;
+
+        /// <summary> reads the command and the data set, which it blanks (unless -i) and dumps (-v) </summary>
         public override void ReadRQ() {
             base.ReadRQ();
             data = server.ReadMessage();
+            string transferSyntax = server.transferSyntaxes[contextId];
+            implicitVR = transferSyntax == "1.2.840.10008.1.2";
+            bigEndian = transferSyntax == "1.2.840.10008.1.2.2";
+            if (transferSyntax != "1.2.840.10008.1.2.1.99")
+                Walk(0, true);
+        }
+
+        /// <summary> walks the elements from offset to the end or past a delimitation item </summary>
+        private int Walk(int offset, bool top) {
+            while (offset + 8 <= data.Length) {
+                int group = ToInt(data, offset, 2, bigEndian), element = ToInt(data, offset + 2, 2, bigEndian);
+                string vr = implicitVR || group == 0xFFFE ? "" : ToText(data, offset + 4, 2);
+                int lengthAt = vr == "" ? 4 : "OB OD OF OL OV OW SQ SV UC UN UR UT UV".Contains(vr) ? 8 : 6;
+                int length = ToInt(data, offset + lengthAt, lengthAt == 6 ? 2 : 4, bigEndian);
+                offset += lengthAt == 8 ? 12 : 8;
+                if (group == 0xFFFE && element != 0xE000)
+                    return offset;
+                if (length == -1) {
+                    offset = Walk(offset, false);
+                    continue;
+                }
+                bool printable = ToText(data, offset, length).All(c => c >= ' ' || "\t\n\f\r\x1b".Contains(c));
+                if (top && printable && group == 0x0010 && StaticProperties.ANONYMOUS)
+                    Array.Fill(data, (byte)' ', offset, length);
+                if (top && StaticProperties.VERBOSE) {
+                    string tag = group.ToString("X4") + "," + element.ToString("X4");
+                    string[] name = StaticProperties.elementNames?.GetValueOrDefault(tag);
+                    StaticProperties.output.WriteLine("(" + tag + ") " + vr + " " + (name == null ? "" : string.Join(" ", name) + " ")
+                        + (printable ? "[" + ToText(data, offset, length) + "]" : length + " bytes"));
+                    StaticProperties.output.Flush();
+                }
+                offset += length;
+            }
+            return offset;
         }
 
         /// <summary> writes the data set as a DICOM Part 10 file, behind its file meta information </summary>
