@@ -91,14 +91,14 @@ namespace dcmNET {
                     offset = Walk(offset, false);
                     continue;
                 }
-                bool printable = ToText(data, offset, length).All(c => c >= ' ' || "\t\n\f\r\x1b".Contains(c));
-                if (top && printable && group == 0x0010 && StaticProperties.ANONYMOUS)
+                Func<bool> printable = () => ToText(data, offset, length).All(c => c >= ' ' || "\t\n\f\r\x1b".Contains(c));
+                if (top && group == 0x0010 && StaticProperties.ANONYMOUS && printable())
                     Array.Fill(data, (byte)' ', offset, length);
                 if (top && StaticProperties.VERBOSE) {
                     string tag = group.ToString("X4") + "," + element.ToString("X4");
                     string[] name = StaticProperties.elementNames?.GetValueOrDefault(tag);
                     StaticProperties.output.WriteLine("(" + tag + ") " + vr + " " + (name == null ? "" : string.Join(" ", name) + " ")
-                        + (printable ? "[" + ToText(data, offset, length) + "]" : length + " bytes"));
+                        + (printable() ? "[" + ToText(data, offset, length) + "]" : length + " bytes"));
                     StaticProperties.output.Flush();
                 }
                 offset += length;
