@@ -206,8 +206,7 @@ namespace StoreSCP {
                 if (outFile != null) {
                     StaticProperties.output = new StreamWriter(outFile);
                 }
-                IPHostEntry localHost = Dns.GetHostEntry("localhost");
-                IPAddress localIpAddress = localHost.AddressList[0];
+                IPAddress localIpAddress = IPAddress.Any;
                 TcpListener tcpListener = new TcpListener(localIpAddress, port);
                 tcpListener.Start();
                 Console.Out.WriteLine("Listen connection on port: " + port);
